@@ -809,6 +809,10 @@ namespace PinPad.VX810
                                                     string sLastBlock = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nLen).Replace(" ", ""), false).Replace("\0", "");
                                                     nPos = nPos + nLen; nPos = nPos + 3;
 
+                                                    sPAN = sPANData;
+                                                    sEDATE = sYY + sMM;
+                                                    sSvcCode = sTRK2.Substring(sTRK2.IndexOf('=') + 5, 3);
+
                                                     Commands.Add(new VX810Command(VX810CommandEnum.CardImageResponse, "00"));
                                                 }
                                                 lProcessed = true;
@@ -2107,7 +2111,7 @@ namespace PinPad.VX810
         #region "Events"
         public void OnCommDataReceived(object sender, PCComm.DataReceivedEventArgs data)
         {
-            UnPackMessage(data.HexData);
+            lock (Commands) { UnPackMessage(data.HexData); }
             this.LogMessage(this, new DebugLogEventArgs((DateTime.Now.ToString("H:mm:ss.fff") + ".RX:[" + data.HexData.Replace(" ", "") + "]\r\nASCII:" + PCComm.CommunicationManager.HexString2Ascii(data.HexData.Replace(" ", ""), true)), 'C'));
         }
         public void OnCommDataSent(object sender, PCComm.DataReceivedEventArgs data)
