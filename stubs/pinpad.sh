@@ -17,7 +17,7 @@ start_pinpad() {
 }
 
 stop_pinpad() {
-    kill "$SIM_PID" "$SOCAT_PID" 2>/dev/null
-    wait "$SIM_PID" "$SOCAT_PID" 2>/dev/null
+    kill "$SIM_PID" "$SOCAT_PID" 2>/dev/null || true
+    wait "$SIM_PID" "$SOCAT_PID" 2>/dev/null || true
     rm -rf "$PINPAD_DIR"
 }
