@@ -12,9 +12,9 @@ namespace PinPad.Example
     {
         static PinpadVX810Class pinpad = new PinpadVX810Class();
 
-        static bool Report(string step, bool ok, object result)
+        static bool Report(string step, bool ok, object result = null)
         {
-            Console.WriteLine("== " + step + ": " + result);
+            Console.WriteLine("== " + step + ": " + (result ?? ok));
             string code = "", message = "";
             if (!ok && pinpad.GetError(ref code, ref message))
             {
@@ -40,14 +40,14 @@ namespace PinPad.Example
             double amount = double.Parse(args[1], CultureInfo.InvariantCulture);
             pinpad.DebugLog += (sender, e) => Console.WriteLine("[" + e.MessageType + "] " + e.Message);
 
-            if (!Report("Open", pinpad.Open(args[0], "9600", "8", "None", "One"), "opened")) { return 1; }
-            bool ok = Report("Reset", pinpad.Reset(), "done");
-            Report("SetIdlePrompt", pinpad.SetIdlePrompt("WELCOME", "", "INSERT OR SWIPE"), "done");
-            Report("ShowMessage", pinpad.ShowMessage("AMOUNT " + amount.ToString("0.00", CultureInfo.InvariantCulture)), "done");
+            if (!Report("Open", pinpad.Open(args[0], "9600", "8", "None", "One"))) { return 1; }
+            Report("Reset", pinpad.Reset());
+            Report("SetIdlePrompt", pinpad.SetIdlePrompt("WELCOME", "", "INSERT OR SWIPE"));
+            Report("ShowMessage", pinpad.ShowMessage("AMOUNT " + amount.ToString("0.00", CultureInfo.InvariantCulture)));
 
             PinpadDataClass data = new PinpadDataClass();
             PinPadProcessStatus status = pinpad.ProcessCard(ref data);
-            ok = Report("ProcessCard", status == PinPadProcessStatus.OK || status == PinPadProcessStatus.MagStripe_Only || status == PinPadProcessStatus.Fallback, status);
+            bool ok = Report("ProcessCard", status == PinPadProcessStatus.OK || status == PinPadProcessStatus.MagStripe_Only || status == PinPadProcessStatus.Fallback, status);
             if (data.EMVTrans)
             {
                 status = pinpad.ProcessEMV(ref data, amount, 0, TransactionType.CREDIT, 1, 1, "0840");
@@ -61,7 +61,7 @@ namespace PinPad.Example
 
             string table = "";
             Report("GetTableInfo", pinpad.GetTableInfo(ref table, 1), table);
-            Report("Close", pinpad.Close(), "closed");
+            Report("Close", pinpad.Close());
             return ok ? 0 : 1;
         }
     }
