@@ -112,7 +112,7 @@ namespace PinPad.VX810
         }
         public override bool GetError(ref string ErrorCode, ref string ErrorMessage)
         {
-            if (sLastResponseCode != "00")
+            if (sLastResponseCode != "00" && sLastResponseCode != "")
             {
                 ErrorCode = sLastResponseCode;
                 ErrorMessage = sLastResponseMessage;
@@ -197,6 +197,7 @@ namespace PinPad.VX810
                 {
                     PinPadData.TVR = sTVR;
                     PinPadData.TSI = sTSI;
+                    PinPadData.SignatureRequired = (nSignatureRequired == 1);
                     return PinPadProcessStatus.OK;
                 }
                 else { return PinPadProcessStatus.Error;}
@@ -599,21 +600,24 @@ namespace PinPad.VX810
                                             nPos = 6;
                                             sRC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 4), false);
                                             nPos = nPos + 4;
-                                            nSignatureRequired = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 2), false));
-                                            nPos = nPos + 2;
-                                            nTVRLen = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
-                                            nPos = nPos + 6;
-                                            if (nTVRLen != 0)
+                                            if (sRC == "00")
                                             {
-                                                sTVR = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTVRLen * 4), false);
-                                                nPos = nPos + (nTVRLen * 4);
-                                            }
-                                            nTSILen = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
-                                            nPos = nPos + 6;
-                                            if (nTSILen != 0)
-                                            {
-                                                sTSI = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTSILen * 4), false);
-                                                nPos = nPos + (nTSILen * 4);
+                                                nSignatureRequired = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 2), false));
+                                                nPos = nPos + 2;
+                                                nTVRLen = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
+                                                nPos = nPos + 6;
+                                                if (nTVRLen != 0)
+                                                {
+                                                    sTVR = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTVRLen * 4), false);
+                                                    nPos = nPos + (nTVRLen * 4);
+                                                }
+                                                nTSILen = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
+                                                nPos = nPos + 6;
+                                                if (nTSILen != 0)
+                                                {
+                                                    sTSI = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTSILen * 4), false);
+                                                    nPos = nPos + (nTSILen * 4);
+                                                }
                                             }
 
                                             Commands.Add(new VX810Command(VX810CommandEnum.RiskManagement, sRC));
@@ -721,6 +725,11 @@ namespace PinPad.VX810
                                             lProcessed = true;
                                         }
                                         break;
+                                    case "433139": //VX810CommandEnum.ADDTLV
+                                        sRC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(6, 4), false);
+                                        Commands.Add(new VX810Command(VX810CommandEnum.ADDTLV, sRC));
+                                        lProcessed = true;
+                                        break;
                                     case "433232": //VX810CommandEnum.CheckFallBack
                                         nPos = 6;
                                         sRC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 4), false);
@@ -782,7 +791,7 @@ namespace PinPad.VX810
                                                     nPos = nPos + nLen; nPos = nPos + 3;
 
                                                     nLen = r_message.IndexOf("1C", nPos) - nPos;
-                                                    sCHName = r_message.Substring(nPos, nLen).Replace(" ", "").Replace("\0", "");
+                                                    sCHName = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nLen).Replace(" ", ""), false).Replace("\0", "");
                                                     nPos = nPos + nLen; nPos = nPos + 3;
 
                                                     nLen = r_message.IndexOf("1C", nPos) - nPos;
@@ -971,47 +980,47 @@ namespace PinPad.VX810
                 int nC = 1;
                 if (Tag2.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag2.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag2.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag3.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag3.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag3.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag4.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag4.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag4.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag5.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag5.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag5.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag6.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag6.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag6.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag7.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag7.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag7.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag8.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag8.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag8.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag9.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag9.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag9.PadLeft(4, '0')));
                     nC++;
                 }
                 if (Tag10.Trim() != "")
                 {
-                    msg.Append(StrToHex(Tag10.PadRight(4, '0')));
+                    msg.Append(StrToHex(Tag10.PadLeft(4, '0')));
                     nC++;
                 }
                 msg.Insert(6,StrToHex(nC.ToString().PadLeft(2, '0')));
@@ -1412,6 +1421,7 @@ namespace PinPad.VX810
             bool bAck = false;
             sLastResponseCode = "";
             sLastResponseMessage = "";
+            bEMVTrans = false;
             do
             {
                 ComPort.WriteData(MessageFactory.GetCardData(  nTimeout,  nTerminalRecord));
@@ -1446,7 +1456,7 @@ namespace PinPad.VX810
                 }
             } while (!bAck);
             cmd = WaitForCommands(
-                 15,
+                 nTimeout,
                  VX810CommandEnum.GetCardData,
                  VX810CommandEnum.CardImageResponse);
             if (cmd != null)

@@ -113,7 +113,8 @@ namespace PinPad.VX810.Tests
         [Fact]
         public void ProcessCardReadsAChip()
         {
-            Present("chip.txt");
+            // presented after the driver's 15-second line wait, within the 60 seconds the pad is told to wait
+            Present("chip.txt", "delay.C00=17");
             Assert.Equal(PinPadProcessStatus.OK, pinpad.ProcessCard(ref data));
             Assert.True(data.EMVTrans);
             Assert.Equal("A0000000031010", data.ApplicationID);
@@ -125,12 +126,15 @@ namespace PinPad.VX810.Tests
         [Fact]
         public void ProcessCardReadsASwipe()
         {
-            Present("swipe.txt");
+            // a swipe after a chip read, with no Reset between
+            Present("chip.txt");
+            Assert.Equal(PinPadProcessStatus.OK, pinpad.ProcessCard(ref data));
+            File.Copy(Path.Combine(Cards, "swipe.txt"), CardFile, true);
             Assert.Equal(PinPadProcessStatus.Fallback, pinpad.ProcessCard(ref data));
             Assert.False(data.EMVTrans);
             Assert.Equal("B4111111111111111^CARDHOLDER/VISA^25121011143804489000000", data.Track1);
             Assert.Equal("4111111111111111=25121011143804489", data.Track2);
-            Assert.Equal("43415244484F4C4445522F56495341", data.CardHolderName);
+            Assert.Equal("CARDHOLDER/VISA", data.CardHolderName);
             Assert.Equal("1111", data.Last4);
             Assert.Equal("4111111111111111", data.PAN);
             Assert.Equal("2512", data.ExpirationDate);
@@ -170,6 +174,7 @@ namespace PinPad.VX810.Tests
             Assert.Equal("01", data.PANSequenceNumber);
             Assert.Equal("0000008000", data.TVR);
             Assert.Equal("E800", data.TSI);
+            Assert.True(data.SignatureRequired);
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the VX810 pinpad, not the device: it reads the driver's frames from its end of the
 // socat pseudo-terminal pair, NACKs a frame whose LRC is wrong, ACKs the rest and answers each command
-// that PinpadVX810Class sends, laid out as UnPackMessage parses it. The card presented, and the response
-// code a command is to answer with ("rc.C23=99"), are read from the card file at each frame.
+// that PinpadVX810Class sends, laid out as UnPackMessage parses it. The card presented, the response
+// code a command is to answer with ("rc.C23=99") and the seconds it takes to answer ("delay.C00=17")
+// are read from the card file at each frame.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,6 +97,7 @@ namespace PinPad.VX810.Simulator
         {
             string code = msg.Substring(0, msg.StartsWith("Z") ? 2 : 3);
             string rc = Card("rc." + code, "00");
+            System.Threading.Thread.Sleep(1000 * int.Parse(Card("delay." + code, "0")));
             string decision;
             switch (code)
             {
@@ -124,7 +126,7 @@ namespace PinPad.VX810.Simulator
                     return code + rc + (rc != "00" ? "" : Field("84") + Field("9F12") + Field("50") + Field("5F30") + Field("5F20")
                         + Field("57") + Field("5A") + Field("5F24") + Field("5F34") + Card("authstatus", "0"));
                 case "C02":
-                    return code + rc + Card("signature", "0") + Field("95") + Field("9B");
+                    return code + rc + (rc == "00" ? Card("signature", "0") + Field("95") + Field("9B") : "");
                 case "C03":
                     // terminal decision: 0 decline offline (AAC), 1 go online (ARQC), 2 approve offline (TC)
                     decision = msg.Substring(3);
@@ -136,7 +138,7 @@ namespace PinPad.VX810.Simulator
                     for (int i = 5; rc == "00" && i + 4 <= msg.Length; i += 4)
                     {
                         string tag = msg.Substring(i, 4);
-                        tags.Append(Field(tag.StartsWith("00") ? tag.Substring(2) : tag.EndsWith("00") ? tag.Substring(0, 2) : tag));
+                        tags.Append(Field(tag.StartsWith("00") ? tag.Substring(2) : tag));
                     }
                     return tags.ToString();
                 case "D01":
