@@ -104,6 +104,7 @@ namespace PinPad.VX810.Tests
         {
             Present(null, "type=none");
             pinpad.Reset();
+            pinpad.Close(); // joins the reader, which logs a chunk after unpacking it
             Assert.True(Logged('C', ".TX:[024332330341]\r\nASCII:<02>C23<03>A"));
             string received;
             lock (log) { received = string.Concat(log.Where(e => e.Message.Contains(".RX:[")).Select(e => e.Message.Split('[', ']')[1])); }
