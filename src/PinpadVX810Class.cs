@@ -432,9 +432,9 @@ namespace PinPad.VX810
                                 bool lProcessed = false;
                                 string sRC = "";
                                 string sCC = r_message.Substring(0, 6);
-                                int m1;
+                                int nTagLen;
                                 string mC;
-                                int mI;
+                                int nCount;
 
                                 switch (sCC)
                                 {
@@ -663,21 +663,21 @@ namespace PinPad.VX810
                                         nPos = nPos + 4;
                                         if (sRC == "00")
                                         {
-                                            m1 = 0;
+                                            nTagLen = 0;
                                             mC = "";
-                                            mI = 0;
-                                            while ((nPos < r_message.Length) && mI < RequestedEMVTAGS.Count)
+                                            nCount = 0;
+                                            while ((nPos < r_message.Length) && nCount < RequestedEMVTAGS.Count)
                                             {
                                                 //take the first key
-                                                m1 = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
+                                                nTagLen = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 6), false));
                                                 nPos = nPos + 6;
-                                                if (m1 != 0)
+                                                if (nTagLen != 0)
                                                 {
-                                                    mC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, m1 * 4), false);
-                                                    RequestedEMVTAGS[mI].Value = mC;
-                                                    nPos = nPos + (m1 * 4);
+                                                    mC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTagLen * 4), false);
+                                                    RequestedEMVTAGS[nCount].Value = mC;
+                                                    nPos = nPos + (nTagLen * 4);
                                                 }
-                                                mI = mI + 1;
+                                                nCount = nCount + 1;
                                             }
                                         }
                                         Commands.Add(new VX810Command(VX810CommandEnum.GETTLV, sRC));
@@ -710,7 +710,7 @@ namespace PinPad.VX810
                                                     nPos = nPos + (nAuthRspLen * 4);
                                                 }
 
-                                                mI = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 4), false));
+                                                nCount = Int32.Parse(PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, 4), false));
                                                 nPos = nPos + 4;
 
                                                 ScriptResults = "";
