@@ -211,14 +211,12 @@ namespace PinPad.VX810
                 PinPadData.CID = sCID;
                 PinPadData.AuthRsp = sAuthRsp;
                 PinPadData.EMVTags.Clear();
-                TLVClass tlvt;
 
                 if (GetTLV("5F2A", "82", "84", "5F34", "95", "9A", "9C", "9F02", "9F03", "9F09"))
                 {
                     foreach (TLVClass tlv in RequestedEMVTAGS)
                     {
-                        tlvt = tlv;
-                        PinPadData.EMVTags.SetTag(tlvt.TAG, tlvt.Value);
+                        PinPadData.EMVTags.SetTag(tlv.TAG, tlv.Value);
                     }
                 }
                 else { throw new Exception("Error Reading EMV Tags Level1"); }
@@ -226,8 +224,7 @@ namespace PinPad.VX810
                 {
                     foreach (TLVClass tlv in RequestedEMVTAGS)
                     {
-                        tlvt = tlv;
-                        PinPadData.EMVTags.SetTag(tlvt.TAG, tlvt.Value);
+                        PinPadData.EMVTags.SetTag(tlv.TAG, tlv.Value);
                     }
                 }
                 else { throw new Exception("Error Reading EMV Tags Level2"); }
@@ -235,8 +232,7 @@ namespace PinPad.VX810
                 {
                     foreach (TLVClass tlv in RequestedEMVTAGS)
                     {
-                        tlvt = tlv;
-                        PinPadData.EMVTags.SetTag(tlvt.TAG, tlvt.Value);
+                        PinPadData.EMVTags.SetTag(tlv.TAG, tlv.Value);
                     }
                 }
                 else { throw new Exception("Error Reading EMV Tags Level3"); }
@@ -387,7 +383,7 @@ namespace PinPad.VX810
             msg = msg.Replace(" ", "");
             byte[] comBuffer = new byte[msg.Length / 2];
             for (int i = 0; i < msg.Length; i += 2)
-                comBuffer[i / 2] = (byte)Convert.ToByte(msg.Substring(i, 2), 16);
+                comBuffer[i / 2] = Convert.ToByte(msg.Substring(i, 2), 16);
             return comBuffer;
         }
         private static string StrToHex(string sString)
@@ -433,7 +429,6 @@ namespace PinPad.VX810
                                 string sRC = "";
                                 string sCC = r_message.Substring(0, 6);
                                 int nTagLen;
-                                string mC;
                                 int nCount;
 
                                 switch (sCC)
@@ -664,7 +659,6 @@ namespace PinPad.VX810
                                         if (sRC == "00")
                                         {
                                             nTagLen = 0;
-                                            mC = "";
                                             nCount = 0;
                                             while ((nPos < r_message.Length) && nCount < RequestedEMVTAGS.Count)
                                             {
@@ -673,8 +667,7 @@ namespace PinPad.VX810
                                                 nPos = nPos + 6;
                                                 if (nTagLen != 0)
                                                 {
-                                                    mC = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTagLen * 4), false);
-                                                    RequestedEMVTAGS[nCount].Value = mC;
+                                                    RequestedEMVTAGS[nCount].Value = PCComm.CommunicationManager.HexString2Ascii(r_message.Substring(nPos, nTagLen * 4), false);
                                                     nPos = nPos + (nTagLen * 4);
                                                 }
                                                 nCount = nCount + 1;
