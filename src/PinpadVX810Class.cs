@@ -1109,8 +1109,7 @@ namespace PinPad.VX810
             bool found = false;
             while (elapsed <= nTimeoutSecs && !found)
             {
-                System.Threading.Monitor.Enter(Commands);
-                try
+                lock (Commands)
                 {
                     if (Commands.Count != 0)
                     {
@@ -1149,10 +1148,6 @@ namespace PinPad.VX810
                         }
                     }
                 }
-                finally
-                {
-                    System.Threading.Monitor.Exit(Commands);
-                } 
                 Tt = DateTime.Now.Subtract(StartTime);
                 elapsed = Tt.Seconds + (Tt.Minutes * 60);
             }
