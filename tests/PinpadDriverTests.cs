@@ -9,11 +9,11 @@ using Xunit;
 namespace PinPad.VX810.Tests
 {
     /// <summary>
-    /// Each job through PinpadVX810Class against the stand-in pinpad that test.sh starts:
+    /// Each operation of PinpadVX810Class against the stand-in pinpad that test.sh starts:
     /// VX810_PORT is the driver's end of the line, VX810_CARD the card file the simulator reads at each frame,
     /// VX810_CARDS the folder of sample cards.
     /// </summary>
-    public class PinpadJobTests : IDisposable
+    public class PinpadDriverTests : IDisposable
     {
         static readonly string Port = Environment.GetEnvironmentVariable("VX810_PORT");
         static readonly string CardFile = Environment.GetEnvironmentVariable("VX810_CARD");
@@ -23,7 +23,7 @@ namespace PinPad.VX810.Tests
         readonly List<DebugLogEventArgs> log = new List<DebugLogEventArgs>();
         PinpadDataClass data = new PinpadDataClass();
 
-        public PinpadJobTests()
+        public PinpadDriverTests()
         {
             pinpad.nMaxComRetries = 1;
             pinpad.DebugLog += (sender, e) => { lock (log) { log.Add(e); } };
